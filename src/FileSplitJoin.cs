@@ -33,11 +33,13 @@ namespace Common
 
 		/// <summary>
 		/// Accepts an extension made only of dots and digits, such as ".007". A file with no
-		/// extension also passes, because the loop has nothing to reject.
+		/// extension, or with a lone dot, is no part.
 		/// </summary>
 		public static bool IsKnownFile(string file)
 		{
 			string extension = Path.GetExtension(file);			
+			if (extension.Length < 2)
+				return false;
 			foreach(char c in extension)
 				if ((c != '.') && (!Char.IsDigit(c)))
 					return false;

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -7,15 +6,8 @@ using Xunit;
 
 namespace Common
 {
-	public class SharewareTests : IDisposable
+	public class SharewareTests : TempFolderTest
 	{
-		string m_folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-
-		public void Dispose()
-		{
-			if (Directory.Exists(m_folder))
-				Directory.Delete(m_folder, true);
-		}
 
 		[Fact]
 		public void NewFolderStartsTrialWithAllDaysLeft()
