@@ -128,14 +128,13 @@ namespace Common
 
 		/// <summary>
 		/// True on the first use and on every nagInterval-th use after it. With interval 5, counts
-		/// 1, 6 and 11 return true. With interval 1, count%1 is always 0, so this never returns
-		/// true.
+		/// 1, 6 and 11 return true. With interval 1, every count returns true.
 		/// </summary>
 		public bool IncrementUsageCount()
 		{
 			m_usageCount++;
 			if (m_nagInterval > 0) WriteUsageCount();
-			return (m_nagInterval > 0 && (m_usageCount%m_nagInterval) == 1);
+			return (m_nagInterval > 0 && ((m_usageCount-1)%m_nagInterval) == 0);
 		}
 
 		/// <summary>
@@ -236,6 +235,7 @@ namespace Common
 
 		public override SharewareRegistration Read()
 		{
+			m_isFirstUsage = !File.Exists(m_file);
 			FileStream stream = null;
 
 			try
@@ -296,7 +296,7 @@ namespace Common
 
 		public SharewareRegistryStorage(string regSubKey)
 		{
-			m_regSubKey = m_regBaseKey;
+			m_regSubKey = regSubKey;
 		}
 
 		/// <summary>
@@ -324,6 +324,7 @@ namespace Common
 			// new trial.
 			string fullRegPath = m_regBaseKey + m_regSubKey;
 			RegistryKey regKey = Registry.LocalMachine.OpenSubKey(fullRegPath);
+			m_isFirstUsage = (regKey == null);
 			if (regKey == null)
 				return null;
 
@@ -449,7 +450,7 @@ namespace Common
 						if (IsValid(reg))
 						{
 							MessageBox.Show(
-								String.Format("Registration successful.\nThank you for registering your copy of '{0}'.", "Complete File Split Join"),
+								String.Format("Registration successful.\nThank you for registering your copy of '{0}'.", m_productName),
 								"Registration Successful", MessageBoxButtons.OK, MessageBoxIcon.Information);
 						}
 						else
