@@ -98,11 +98,10 @@ namespace Common
 			dialog.StartPosition = FormStartPosition.CenterParent;
 		}
 
-		internal static Control AddTo(Control parent, Control control, int x, int y, int width, int height)
+		internal static void AddTo(Control parent, Control control, int x, int y, int width, int height)
 		{
 			control.SetBounds(x, y, width, height);
 			parent.Controls.Add(control);
-			return control;
 		}
 
 		internal static Button NewButton(Control parent, string text, int x, int y, EventHandler click)
@@ -115,12 +114,11 @@ namespace Common
 			return button;
 		}
 
-		internal static Label NewLabel(Control parent, string text, int x, int y, int width, int height)
+		internal static void NewLabel(Control parent, string text, int x, int y, int width, int height)
 		{
 			Label label = new Label();
 			label.Text = text;
 			AddTo(parent, label, x, y, width, height);
-			return label;
 		}
 
 		/// <summary>

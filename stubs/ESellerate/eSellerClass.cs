@@ -1,7 +1,6 @@
 // Stand-in for the eSellerate purchase component, an outside billing service that is not
 // rebuilt here. It answers unpaid: Purchase fails and no serial number validates. Only a test's
 // own call to SetPaid records one paid user and serial number pair.
-using System;
 
 namespace ESELLERATECONTROL365Lib
 {
