@@ -58,6 +58,13 @@ namespace Common
 			Assert.Equal(3, list.Count);
 			Assert.Equal(new string[]{ "a.txt.003", "a.txt.004" }, missing.ToArray());
 
+			MakeFile("b", 1);
+			MakeFile("b.001", 1);
+			MakeFile("b.002", 1);
+			FileSplitJoin.GetSimilarFiles(Path.Combine(m_folder, "b.002"), list, missing);
+			Assert.Equal(2, list.Count);
+			Assert.Empty(missing);
+
 			FileSplitJoin.GetSimilarFiles(MakeFile("noextension", 1), list, missing);
 			Assert.Empty(list);
 			FileSplitJoin.GetSimilarFiles(Path.Combine(m_folder, "a.txt"), list, missing);
