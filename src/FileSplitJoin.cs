@@ -96,7 +96,7 @@ namespace Common
 		public static event ProgressChangeEventHandler ProgressChanged;
 		
 		//! Join and Split call this method to dispatch the ProgressChanged event.
-		static void OnProgressChange2(int totalPercent, int filePercent, int fileIndex, string fileName)
+		static void OnProgressChanged(int totalPercent, int filePercent, int fileIndex, string fileName)
 		{
 			if (ProgressChanged != null)
 				ProgressChanged(totalPercent, filePercent, fileIndex, fileName);
@@ -147,7 +147,7 @@ namespace Common
 						if (lastPercent < percent)
 						{
 							lastPercent = percent;
-							OnProgressChange2(lastPercent, lastPercent, 0, outFile);
+							OnProgressChanged(lastPercent, lastPercent, 0, outFile);
 						}
 						// Cancel is checked after each buffer. A cancelled join leaves the partial
 						// output file on disk.
@@ -160,7 +160,7 @@ namespace Common
 				outFileStream.Close();
 				outFileStream = null;
 				// Ensures listeners always receive a final 100.
-				if (lastPercent < 100) OnProgressChange2(100, 100, 0, outFile);
+				if (lastPercent < 100) OnProgressChanged(100, 100, 0, outFile);
 				OnOutFileDone(outFile);
 			}
 			catch(Exception ex)
@@ -238,7 +238,7 @@ namespace Common
 							{
 								lastPercent = percent;																
 								int totalPercent = (int)(((double)inFileStream.Position/inFileStream.Length)*100);
-								OnProgressChange2(totalPercent, lastPercent, k-1, outFile);
+								OnProgressChanged(totalPercent, lastPercent, k-1, outFile);
 							}
 							if (m_cancelled) 
 								throw new Exception("The user cancelled the operation.");
@@ -252,7 +252,7 @@ namespace Common
 								if (lastPercent < 100) 
 								{
 									int totalPercent = (int)(((double)inFileStream.Position/inFileStream.Length)*100);
-									OnProgressChange2(totalPercent, 100, k-1, outFile);
+									OnProgressChanged(totalPercent, 100, k-1, outFile);
 								}
 								OnOutFileDone(outFile);
 								break;
