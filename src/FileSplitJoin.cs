@@ -262,8 +262,7 @@ namespace Common
 				}
 				inFileStream.Close();
 				inFileStream = null;
-
-	}
+			}
 			catch(Exception ex)
 			{
 				Error = ex.Message;

@@ -611,8 +611,7 @@ namespace Common
 
 		public bool Write()
 		{
-			bool written = m_storage.Write(m_registration);
-			return written;
+			return m_storage.Write(m_registration);
 		}
 
 		public void ShowRegistrationDialog(IWin32Window owner)
